@@ -181,7 +181,7 @@ internal sealed class i {
 				throw new EndOfStreamException();
 			}
 			this.handler.SendBytes(buffer, count);
-			tail += NetworkConstants.Ascii.GetString(buffer, 0, count);
+			tail += NetworkConstants.Ascii.GetString(buffer, Math.Max(0, count - end.Length), Math.Min(count, end.Length));
 			tail = tail.Substring(Math.Max(0, tail.Length - end.Length));
 		}
 	}
