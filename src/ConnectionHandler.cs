@@ -155,7 +155,7 @@ internal sealed class ConnectionHandler {
 				// Waits on both the provider session and the client socket. A provider entry
 				// listed first means the provider has something to say before the client sends
 				// anything.
-				Socket.Select(readers, null, null, -2);
+				Socket.Select(readers, null, null, -1);
 			} while (readers.Count <= 0);
 
 			// Readiness on the provider side outside of a command is treated as an error and ends

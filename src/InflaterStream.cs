@@ -287,9 +287,9 @@ public sealed class InflaterStream : Stream {
 			remainingBytes -= bytesRead;
 		}
 
-		// Nothing was produced, the inflater has finished, and compressed input is still left
-		// over.
-		if (count == remainingBytes && inflater.IsFinished &&
+		// Nothing was produced, the inflater finished during this call, and compressed input is
+		// still left over. bytesRead is still -1 when it had finished before the call.
+		if (count == remainingBytes && bytesRead >= 0 && inflater.IsFinished &&
 			inflater.RemainingInput > 0) {
 			// This can only happen if the compressed data is actually
 			// larger than the original data. This can only happen should

@@ -219,8 +219,9 @@ public sealed class MonitoredStream : Stream {
 			result = BaseStream.Read(buffer, offset, count);
 
 			// Check to ignore zero-byte reads, which indicate EOF
-			if (ReadCB != null && result > 0)
-				ReadCB(result);
+			BytesReadHandler readHandler = ReadCB;
+			if (readHandler != null && result > 0)
+				readHandler(result);
 		} catch (Exception ex) {
 			// During BeginRead the base implementation runs Read on another thread. The exception
 			// is therefore stored here and rethrown from EndRead instead of being lost on that
@@ -252,8 +253,9 @@ public sealed class MonitoredStream : Stream {
 		BaseStream.Write(buffer, offset, count);
 
 		// Handlers only see non-empty writes, and only after the base write has succeeded.
-		if (WriteCB != null && count > 0)
-			WriteCB(count);
+		BytesWrittenHandler writeHandler = WriteCB;
+		if (writeHandler != null && count > 0)
+			writeHandler(count);
 	}
 
 	/// <summary>
@@ -299,12 +301,15 @@ public sealed class MonitoredStream : Stream {
 	/// </summary>
 	/// <returns><see cref="System.IO.Stream.EndRead"/></returns>
 	public override int EndRead(IAsyncResult asyncResult) {
-		// The flag is cleared before a stored exception is rethrown. The stored exception itself
-		// is not cleared.
+		// The base EndRead waits for the read and frees the stream for the next BeginRead. A
+		// stored exception is then cleared and rethrown, so a later read does not see it again.
 		this.isAsyncRead = false;
-		if (asyncReadException != null)
-			throw asyncReadException;
-		return base.EndRead(asyncResult);
+		int result = base.EndRead(asyncResult);
+		System.Exception readException = asyncReadException;
+		asyncReadException = null;
+		if (readException != null)
+			throw readException;
+		return result;
 	}
 
 	/// <summary>

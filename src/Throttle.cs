@@ -158,6 +158,9 @@ public sealed class Throttle {
 		// check how much time has passed since we last confirmed data
 		DateTime now = DateTime.Now;
 		TimeSpan elapsedTime = now.Subtract(this._timeMarker);
+		// A clock set back, as when daylight saving time ends, counts as no time passed.
+		if (elapsedTime < TimeSpan.Zero)
+			elapsedTime = TimeSpan.Zero;
 
 		// Refill is proportional to elapsed time: 125 ms at 400 bytes per quarter second adds 200
 		// bytes.

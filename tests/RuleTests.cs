@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using Xunit;
 
@@ -28,6 +29,7 @@ public class RuleTests {
 		byte[] buffer = new byte[100];
 		Assert.Equal("1\tline\r\n", Encoding.ASCII.GetString(buffer, 0, inflater.Read(buffer, 0, buffer.Length)));
 		Assert.True(inflater.IsInflaterFinished());
+		Assert.Equal(0, inflater.Read(buffer, 0, buffer.Length));
 		Assert.Equal(".\r\n", Encoding.ASCII.GetString(buffer, 0, inflater.CopyRemainingInput(buffer, 0, buffer.Length)));
 		Assert.Equal(0, inflater.CopyRemainingInput(buffer, 0, buffer.Length));
 	}
@@ -91,9 +93,15 @@ public class RuleTests {
 	}
 
 	[Fact]
-	public void MonitoredStreamThrowsReadFailureFromEndRead() {
-		MonitoredStream stream = new MonitoredStream(CutShort(), false);
-		IAsyncResult read = stream.BeginRead(new byte[100], 0, 100, null, null);
+	public void MonitoredStreamThrowsReadFailureFromEndReadOnce() {
+		bool fail = true;
+		MonitoredStream stream = new MonitoredStream(new MemoryStream(new byte[8]), false);
+		stream.AddBytesReadHandler(delegate(long count) { if (fail) { fail = false; throw new IOException(); } });
+		IAsyncResult read = stream.BeginRead(new byte[4], 0, 4, null, null);
+		read.AsyncWaitHandle.WaitOne();
 		Assert.Throws<IOException>(delegate { stream.EndRead(read); });
+		Task<int> next = Task.Factory.StartNew(delegate { return stream.EndRead(stream.BeginRead(new byte[4], 0, 4, null, null)); });
+		Assert.True(next.Wait(5000));
+		Assert.Equal(4, next.Result);
 	}
 }
