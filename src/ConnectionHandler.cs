@@ -15,7 +15,7 @@ internal sealed class ConnectionHandler {
 	private const int MAX_BUF_SIZE = 16384;
 
 	ServerForm serverForm;
-	i session;
+	ProviderSession session;
 	Stream stream;
 	Socket socket;
 	byte[] buf;
@@ -121,7 +121,7 @@ internal sealed class ConnectionHandler {
 		// error is the one reported.
 		foreach (string host in hostNames) {
 			try {
-				this.session = new i(this, this.serverForm, host, 563, serverForm.ea(), null, null);
+				this.session = new ProviderSession(this, this.serverForm, host, 563, serverForm.ea(), null, null);
 			} catch (Exception e) {
 				ex = e;
 				continue;
@@ -147,7 +147,7 @@ internal sealed class ConnectionHandler {
 	/// </summary>
 	private void BeginReceive() {
 		System.Collections.ArrayList readers = new System.Collections.ArrayList(2);
-		readers.Add(this.session.oh());
+		readers.Add(this.session.GetSocket());
 		readers.Add(this.socket);
 
 		try {
@@ -160,12 +160,12 @@ internal sealed class ConnectionHandler {
 
 			// Readiness on the provider side outside of a command is treated as an error and ends
 			// the connection.
-			if (readers[0].Equals(this.session.oh())) {
-				string errorMessage = this.session.om();
+			if (readers[0].Equals(this.session.GetSocket())) {
+				string errorMessage = this.session.ReadMessage();
 				throw new System.IO.IOException(string.Format(ErrorResources.ErrorMessage48(), errorMessage ?? StringLookup.nk(-283191351)));
 			}
 		} catch (Exception exc) {
-			this.serverForm.dz(new string[] { string.Format(ErrorResources.ErrorMessage08(), this.session == null ? StringLookup.nk(-283191351) : this.session.og().ToString(), exc.Message) });
+			this.serverForm.dz(new string[] { string.Format(ErrorResources.ErrorMessage08(), this.session == null ? StringLookup.nk(-283191351) : this.session.GetNumber().ToString(), exc.Message) });
 			CloseConnection();
 			return;
 		}
@@ -219,7 +219,7 @@ internal sealed class ConnectionHandler {
 			} catch (FileNotFoundException) {
 				throw;
 			} catch (IOException ioe) {
-				this.serverForm.dz(new string[] { string.Format(ErrorResources.ErrorMessage01(), this.session == null ? StringLookup.nk(-283191351) : this.session.og().ToString(), ioe.Message) });
+				this.serverForm.dz(new string[] { string.Format(ErrorResources.ErrorMessage01(), this.session == null ? StringLookup.nk(-283191351) : this.session.GetNumber().ToString(), ioe.Message) });
 				CloseConnection();
 				return;
 			}
@@ -227,7 +227,7 @@ internal sealed class ConnectionHandler {
 			if (this.scanStart < 0)
 				throw new ArgumentOutOfRangeException(string.Format(ErrorResources.ErrorMessage05(), this.scanStart));
 		} catch (Exception ex) {
-			this.serverForm.dz(new string[] { string.Format(ErrorResources.ErrorMessage08(), this.session == null ? StringLookup.nk(-283191351) : this.session.og().ToString(), ex.Message) });
+			this.serverForm.dz(new string[] { string.Format(ErrorResources.ErrorMessage08(), this.session == null ? StringLookup.nk(-283191351) : this.session.GetNumber().ToString(), ex.Message) });
 
 			// The dialog appears only when the form allows it. The connection is closed in any
 			// case.
@@ -287,13 +287,13 @@ internal sealed class ConnectionHandler {
 		string response = null; // Response to the received command
 		this._state = ConnectionHandler.ReadState.COMMANDPROCESSING;
 		try {
-			response = this.session.hv(NetworkConstants.Ascii.GetString(this.buf, this.start, terminatorPos - this.start), true);
+			response = this.session.SendCommand(NetworkConstants.Ascii.GetString(this.buf, this.start, terminatorPos - this.start), true);
 		} catch (IOException ioe) {
 			if (command.Equals(StringLookup.nk(-283194766)) == false)
-				this.serverForm.dz(new string[] { string.Format(ErrorResources.ErrorMessage09(), this.session.og().ToString(), command, ioe.Message) });
+				this.serverForm.dz(new string[] { string.Format(ErrorResources.ErrorMessage09(), this.session.GetNumber().ToString(), command, ioe.Message) });
 			throw;
 		} catch (Exception exc) {
-			this.serverForm.dz(new string[] { string.Format(ErrorResources.ErrorMessage03(), this.session.og().ToString(), exc.Message) });
+			this.serverForm.dz(new string[] { string.Format(ErrorResources.ErrorMessage03(), this.session.GetNumber().ToString(), exc.Message) });
 			throw;
 		}
 
@@ -339,11 +339,11 @@ internal sealed class ConnectionHandler {
 			available -= this.bytesAvailable - terminatorPos - NetworkConstants.DotTerminator.Length;
 
 		// Write binary data.
-		this.session.hv(this.buf, binarySrcPos, available);
+		this.session.Write(this.buf, binarySrcPos, available);
 
 		// If we've found our terminator, then send over the ending string.
 		if (terminatorPos >= 0) {
-			string endMessage = this.session.hv(true);
+			string endMessage = this.session.ReadPostReply(true);
 			SendBytes(NetworkConstants.Ascii.GetBytes(endMessage));
 
 			this.scanStart = this.bytesAvailable;
@@ -391,7 +391,7 @@ internal sealed class ConnectionHandler {
 			// Runs on every call, even when the stream was already closed.
 			serverForm.ea(-1);
 			if (this.session != null) {
-				this.session.oi();
+				this.session.Close();
 				this.session = null;
 			}
 		}

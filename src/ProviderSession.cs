@@ -7,7 +7,7 @@ using System.Threading;
 /// <summary>
 /// One session with the news provider over TLS, relaying replies to the newsreader.
 /// </summary>
-internal sealed class i {
+internal sealed class ProviderSession {
 	private const string DotLine = ".\r\n";
 
 	private static int sessionCount;
@@ -28,7 +28,7 @@ internal sealed class i {
 	/// <param name="throttle">The speed limit for reading from the provider.</param>
 	/// <param name="validation">Checks the provider's certificate; null for the default check.</param>
 	/// <param name="selection">Chooses a client certificate; null for none.</param>
-	public i(ConnectionHandler handler, ServerForm form, string host, int port, Throttle throttle, RemoteCertificateValidationCallback validation, LocalCertificateSelectionCallback selection) {
+	public ProviderSession(ConnectionHandler handler, ServerForm form, string host, int port, Throttle throttle, RemoteCertificateValidationCallback validation, LocalCertificateSelectionCallback selection) {
 		this.handler = handler;
 		this.number = Interlocked.Increment(ref sessionCount);
 		string address = Environment.GetEnvironmentVariable("PROVIDER_HOST");
@@ -49,9 +49,9 @@ internal sealed class i {
 			}
 			handler.SendLines(new string[] { greeting });
 
-			this.compress = this.hv("XFEATURE COMPRESS GZIP", false).StartsWith("290");
+			this.compress = this.SendCommand("XFEATURE COMPRESS GZIP", false).StartsWith("290");
 		} catch {
-			this.oi();
+			this.Close();
 			throw;
 		}
 	}
@@ -62,9 +62,9 @@ internal sealed class i {
 	/// <param name="line">The command, without its CRLF.</param>
 	/// <param name="forward">True to pass the reply, with any body, to the newsreader.</param>
 	/// <returns>The status line, without its CRLF.</returns>
-	public string hv(string line, bool forward) {
+	public string SendCommand(string line, bool forward) {
 		byte[] command = NetworkConstants.Ascii.GetBytes(line + NetworkConstants.Ascii.GetString(NetworkConstants.CrLf));
-		this.hv(command, 0, command.Length);
+		this.Write(command, 0, command.Length);
 		this.stream.Flush();
 
 		string status = this.ReadStatus();
@@ -95,7 +95,7 @@ internal sealed class i {
 	/// <param name="data">The buffer holding the bytes.</param>
 	/// <param name="offset">The index of the first byte.</param>
 	/// <param name="count">The number of bytes.</param>
-	public void hv(byte[] data, int offset, int count) {
+	public void Write(byte[] data, int offset, int count) {
 		this.stream.Write(data, offset, count);
 	}
 
@@ -104,7 +104,7 @@ internal sealed class i {
 	/// </summary>
 	/// <param name="flush">True to flush what was written first.</param>
 	/// <returns>The reply with its CRLF.</returns>
-	public string hv(bool flush) {
+	public string ReadPostReply(bool flush) {
 		if (flush) {
 			this.stream.Flush();
 		}
@@ -115,7 +115,7 @@ internal sealed class i {
 	/// Gets the socket of the provider connection.
 	/// </summary>
 	/// <returns>The provider's socket.</returns>
-	public Socket oh() {
+	public Socket GetSocket() {
 		return this.client.Client;
 	}
 
@@ -123,7 +123,7 @@ internal sealed class i {
 	/// Reads what the provider sent while no command ran.
 	/// </summary>
 	/// <returns>The line without its CRLF, or null at the end of the stream.</returns>
-	public string om() {
+	public string ReadMessage() {
 		byte[] line = this.ReadLine();
 		return line == null ? null : NetworkConstants.Ascii.GetString(line).TrimEnd('\r', '\n');
 	}
@@ -132,14 +132,14 @@ internal sealed class i {
 	/// Gets the session's number, for log lines.
 	/// </summary>
 	/// <returns>The number of this session.</returns>
-	public int og() {
+	public int GetNumber() {
 		return this.number;
 	}
 
 	/// <summary>
 	/// Closes the provider connection; never throws.
 	/// </summary>
-	public void oi() {
+	public void Close() {
 		try {
 			if (this.stream != null) {
 				this.stream.Close();
