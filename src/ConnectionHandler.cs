@@ -32,9 +32,9 @@ internal sealed class ConnectionHandler {
 	/// Constructor - creates a new connection handler
 	/// </summary>
 	/// <param name="clientSocket">The accepted connection.</param>
-	/// <param name="clientSession">The waiting client session.</param>
-	public ConnectionHandler(Socket clientSocket, ServerForm clientSession) {
-		serverForm = clientSession;
+	/// <param name="form">The main window.</param>
+	public ConnectionHandler(Socket clientSocket, ServerForm form) {
+		serverForm = form;
 		socket = clientSocket;
 		buf = new byte[MAX_BUF_SIZE];
 
@@ -42,7 +42,7 @@ internal sealed class ConnectionHandler {
 		// therefore the socket.
 		MonitoredStream surroundingStream = new MonitoredStream(new NetworkStream(socket, true), false);
 		// Every byte written to the client is reported to the form's total statistics.
-		surroundingStream.AddBytesWrittenHandler(new MonitoredStream.BytesWrittenHandler(serverForm.TotalStats.fg));
+		surroundingStream.AddBytesWrittenHandler(new MonitoredStream.BytesWrittenHandler(serverForm.TotalStats.AddBytesSent));
 
 		stream = surroundingStream;
 
@@ -121,7 +121,7 @@ internal sealed class ConnectionHandler {
 		// error is the one reported.
 		foreach (string host in hostNames) {
 			try {
-				this.session = new ProviderSession(this, this.serverForm, host, 563, serverForm.ea(), null, null);
+				this.session = new ProviderSession(this, this.serverForm, host, 563, serverForm.GetThrottle(), null, null);
 			} catch (Exception e) {
 				ex = e;
 				continue;
@@ -165,7 +165,7 @@ internal sealed class ConnectionHandler {
 				throw new System.IO.IOException(string.Format(ErrorResources.ErrorMessage48(), errorMessage ?? StringLookup.nk(-283191351)));
 			}
 		} catch (Exception exc) {
-			this.serverForm.dz(new string[] { string.Format(ErrorResources.ErrorMessage08(), this.session == null ? StringLookup.nk(-283191351) : this.session.GetNumber().ToString(), exc.Message) });
+			this.serverForm.Log(new string[] { string.Format(ErrorResources.ErrorMessage08(), this.session == null ? StringLookup.nk(-283191351) : this.session.GetNumber().ToString(), exc.Message) });
 			CloseConnection();
 			return;
 		}
@@ -219,7 +219,7 @@ internal sealed class ConnectionHandler {
 			} catch (FileNotFoundException) {
 				throw;
 			} catch (IOException ioe) {
-				this.serverForm.dz(new string[] { string.Format(ErrorResources.ErrorMessage01(), this.session == null ? StringLookup.nk(-283191351) : this.session.GetNumber().ToString(), ioe.Message) });
+				this.serverForm.Log(new string[] { string.Format(ErrorResources.ErrorMessage01(), this.session == null ? StringLookup.nk(-283191351) : this.session.GetNumber().ToString(), ioe.Message) });
 				CloseConnection();
 				return;
 			}
@@ -227,11 +227,11 @@ internal sealed class ConnectionHandler {
 			if (this.scanStart < 0)
 				throw new ArgumentOutOfRangeException(string.Format(ErrorResources.ErrorMessage05(), this.scanStart));
 		} catch (Exception ex) {
-			this.serverForm.dz(new string[] { string.Format(ErrorResources.ErrorMessage08(), this.session == null ? StringLookup.nk(-283191351) : this.session.GetNumber().ToString(), ex.Message) });
+			this.serverForm.Log(new string[] { string.Format(ErrorResources.ErrorMessage08(), this.session == null ? StringLookup.nk(-283191351) : this.session.GetNumber().ToString(), ex.Message) });
 
 			// The dialog appears only when the form allows it. The connection is closed in any
 			// case.
-			if (this.serverForm.dz()) {
+			if (this.serverForm.GetShowErrorDialogs()) {
 				HandledExceptionHandler.ShowDialog(
 						ErrorResources.ErrorMessage06(),
 						ErrorResources.ErrorMessage07(),
@@ -290,10 +290,10 @@ internal sealed class ConnectionHandler {
 			response = this.session.SendCommand(NetworkConstants.Ascii.GetString(this.buf, this.start, terminatorPos - this.start), true);
 		} catch (IOException ioe) {
 			if (command.Equals(StringLookup.nk(-283194766)) == false)
-				this.serverForm.dz(new string[] { string.Format(ErrorResources.ErrorMessage09(), this.session.GetNumber().ToString(), command, ioe.Message) });
+				this.serverForm.Log(new string[] { string.Format(ErrorResources.ErrorMessage09(), this.session.GetNumber().ToString(), command, ioe.Message) });
 			throw;
 		} catch (Exception exc) {
-			this.serverForm.dz(new string[] { string.Format(ErrorResources.ErrorMessage03(), this.session.GetNumber().ToString(), exc.Message) });
+			this.serverForm.Log(new string[] { string.Format(ErrorResources.ErrorMessage03(), this.session.GetNumber().ToString(), exc.Message) });
 			throw;
 		}
 
@@ -389,7 +389,7 @@ internal sealed class ConnectionHandler {
 			}
 
 			// Runs on every call, even when the stream was already closed.
-			serverForm.ea(-1);
+			serverForm.AddConnections(-1);
 			if (this.session != null) {
 				this.session.Close();
 				this.session = null;

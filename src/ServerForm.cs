@@ -87,7 +87,7 @@ internal sealed class ServerForm : Form {
 		try {
 			while (true) {
 				Socket socket = this.listener.AcceptSocket();
-				this.ea(1);
+				this.AddConnections(1);
 				new ConnectionHandler(socket, this);
 			}
 		} catch (SocketException) {
@@ -99,7 +99,7 @@ internal sealed class ServerForm : Form {
 	/// Gets the speed limit shared by every provider session.
 	/// </summary>
 	/// <returns>The window's one throttle.</returns>
-	public Throttle ea() {
+	public Throttle GetThrottle() {
 		return this.throttle;
 	}
 
@@ -108,7 +108,7 @@ internal sealed class ServerForm : Form {
 	/// </summary>
 	/// <param name="delta">The change: 1 for a new connection, -1 for a closed one.</param>
 	/// <returns>The count after the change.</returns>
-	public int ea(int delta) {
+	public int AddConnections(int delta) {
 		return Interlocked.Add(ref this.connections, delta);
 	}
 
@@ -116,7 +116,7 @@ internal sealed class ServerForm : Form {
 	/// Appends lines to the log list.
 	/// </summary>
 	/// <param name="lines">The lines to show.</param>
-	public void dz(string[] lines) {
+	public void Log(string[] lines) {
 		this.BeginInvoke(new MethodInvoker(delegate {
 			this.logList.Items.AddRange(lines);
 		}));
@@ -126,7 +126,7 @@ internal sealed class ServerForm : Form {
 	/// Tells whether errors are shown in dialogs.
 	/// </summary>
 	/// <returns>True when the check box is ticked.</returns>
-	public bool dz() {
+	public bool GetShowErrorDialogs() {
 		return this.errorDialogs.Checked;
 	}
 
@@ -143,6 +143,6 @@ internal sealed class ServerForm : Form {
 	/// Shows the open connections and the bytes sent.
 	/// </summary>
 	private void ShowStatus(object sender, EventArgs e) {
-		this.statusLabel.Text = string.Format("Connections: {0}   Sent: {1} bytes", this.ea(0), this.TotalStats.GetBytesSent());
+		this.statusLabel.Text = string.Format("Connections: {0}   Sent: {1} bytes", this.AddConnections(0), this.TotalStats.GetBytesSent());
 	}
 }

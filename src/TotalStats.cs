@@ -10,7 +10,7 @@ internal sealed class TotalStats {
 	/// Adds bytes sent to a newsreader.
 	/// </summary>
 	/// <param name="count">The number of bytes sent.</param>
-	public void fg(long count) {
+	public void AddBytesSent(long count) {
 		Interlocked.Add(ref this.bytesSent, count);
 	}
 

@@ -13,12 +13,12 @@ public class SessionTests {
 
 	[Fact]
 	public void WindowCountsNewsreaderWhileConnected() {
-		Assert.True(Tunnel.WaitFor(delegate { return this.form.ea(0) == 0; }));
+		Assert.True(Tunnel.WaitFor(delegate { return this.form.AddConnections(0) == 0; }));
 		using (Newsreader reader = new Newsreader()) {
 			Assert.StartsWith("200", reader.ReadLine());
-			Assert.Equal(1, this.form.ea(0));
+			Assert.Equal(1, this.form.AddConnections(0));
 		}
-		Assert.True(Tunnel.WaitFor(delegate { return this.form.ea(0) == 0; }));
+		Assert.True(Tunnel.WaitFor(delegate { return this.form.AddConnections(0) == 0; }));
 	}
 
 	[Fact]
@@ -53,7 +53,7 @@ public class SessionTests {
 		} finally {
 			Environment.SetEnvironmentVariable("PROVIDER_HOST", "localhost");
 		}
-		Assert.True(Tunnel.WaitFor(delegate { return this.form.ea(0) == 0; }));
+		Assert.True(Tunnel.WaitFor(delegate { return this.form.AddConnections(0) == 0; }));
 	}
 
 	[Fact]
