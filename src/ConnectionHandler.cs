@@ -257,7 +257,7 @@ internal sealed class ConnectionHandler {
 	/// Scans for terminator in defined input.
 	/// </summary>
 	private void ProcessCommand() {
-		int terminatorPos = NetworkConstants.ax(this.buf, NetworkConstants.CrLf, this.start, this.bytesAvailable - this.start);
+		int terminatorPos = NetworkConstants.IndexOf(this.buf, NetworkConstants.CrLf, this.start, this.bytesAvailable - this.start);
 		// No full line yet: the partial line is moved to the start of buf and waits for more data.
 		if (terminatorPos < 0) {
 			if (this.start > 0) {
@@ -275,7 +275,7 @@ internal sealed class ConnectionHandler {
 		this.scanStart = this.bytesAvailable;
 
 		// Look for the command/content separator
-		int separatorPos = NetworkConstants.ax(this.buf, NetworkConstants.Ascii.GetBytes(StringLookup.nk(-283190876)), this.start, terminatorPos - this.start);
+		int separatorPos = NetworkConstants.IndexOf(this.buf, NetworkConstants.Ascii.GetBytes(StringLookup.nk(-283190876)), this.start, terminatorPos - this.start);
 		// Separator search is limited to the current line. Without a separator the whole line is
 		// taken as the command.
 		if (separatorPos < 0 || terminatorPos < separatorPos)
@@ -332,7 +332,7 @@ internal sealed class ConnectionHandler {
 		}
 
 		// Keep track if our terminator is inside our buffer.
-		int terminatorPos = NetworkConstants.ax(this.buf, NetworkConstants.DotTerminator, this.start, this.bytesAvailable - this.start);
+		int terminatorPos = NetworkConstants.IndexOf(this.buf, NetworkConstants.DotTerminator, this.start, this.bytesAvailable - this.start);
 		// Excludes anything that follows the terminator, so only the content through the
 		// terminator is passed on.
 		if (terminatorPos >= 0)

@@ -295,7 +295,7 @@ public sealed class InflaterStream : Stream {
 			// larger than the original data. This can only happen should
 			// someone maliciously craft a zip or if the data has been corrupted
 			// in some sneaky way.
-			throw new k(ErrorResources.ErrorMessage26());
+			throw new CompressedDataException(ErrorResources.ErrorMessage26());
 		}
 
 		// Returns 0 once the inflater is finished, which callers treat as end of stream.

@@ -27,7 +27,7 @@ internal static class NetworkConstants {
 	/// <param name="start">The index where the range begins.</param>
 	/// <param name="count">The length of the range.</param>
 	/// <returns>The index in data of the first match, or -1 when there is none.</returns>
-	public static int ax(byte[] data, byte[] pattern, int start, int count) {
+	public static int IndexOf(byte[] data, byte[] pattern, int start, int count) {
 		for (int pos = start; pos <= start + count - pattern.Length; pos++) {
 			int matched = 0;
 			while (matched < pattern.Length && data[pos + matched] == pattern[matched]) {
