@@ -61,7 +61,7 @@ public sealed class MonitoredStream : Stream {
 		BytesReadHandler oldValue;
 		do {
 			oldValue = rcb;
-			BytesReadHandler newValue = (BytesReadHandler)(object)Delegate.Combine(oldValue, callback);
+			BytesReadHandler newValue = (BytesReadHandler)Delegate.Combine(oldValue, callback);
 			rcb = System.Threading.Interlocked.CompareExchange(ref this.ReadCB, newValue, oldValue);
 		} while ((object)rcb != (object)oldValue);
 	}
@@ -76,7 +76,7 @@ public sealed class MonitoredStream : Stream {
 		BytesReadHandler oldValue;
 		do {
 			oldValue = rcb;
-			BytesReadHandler newValue = (BytesReadHandler)(object)Delegate.Remove(oldValue, callback);
+			BytesReadHandler newValue = (BytesReadHandler)Delegate.Remove(oldValue, callback);
 			rcb = System.Threading.Interlocked.CompareExchange(ref this.ReadCB, newValue, oldValue);
 		} while ((object)rcb != (object)oldValue);
 	}
@@ -91,7 +91,7 @@ public sealed class MonitoredStream : Stream {
 		BytesWrittenHandler oldValue;
 		do {
 			oldValue = wcb;
-			BytesWrittenHandler newValue = (BytesWrittenHandler)(object)Delegate.Combine(oldValue, callback);
+			BytesWrittenHandler newValue = (BytesWrittenHandler)Delegate.Combine(oldValue, callback);
 			wcb = System.Threading.Interlocked.CompareExchange(ref this.WriteCB, newValue, oldValue);
 		} while ((object)wcb != (object)oldValue);
 	}
@@ -106,7 +106,7 @@ public sealed class MonitoredStream : Stream {
 		BytesWrittenHandler oldValue;
 		do {
 			oldValue = wcb;
-			BytesWrittenHandler newValue = (BytesWrittenHandler)(object)Delegate.Remove(oldValue, callback);
+			BytesWrittenHandler newValue = (BytesWrittenHandler)Delegate.Remove(oldValue, callback);
 			wcb = System.Threading.Interlocked.CompareExchange(ref this.WriteCB, newValue, oldValue);
 		} while ((object)wcb != (object)oldValue);
 	}
@@ -121,7 +121,7 @@ public sealed class MonitoredStream : Stream {
 		DebugMessageHandler oldValue;
 		do {
 			oldValue = scb;
-			DebugMessageHandler newValue = (DebugMessageHandler)(object)Delegate.Combine(oldValue, callback);
+			DebugMessageHandler newValue = (DebugMessageHandler)Delegate.Combine(oldValue, callback);
 			scb = System.Threading.Interlocked.CompareExchange(ref this.DebugCB, newValue, oldValue);
 		} while ((object)scb != (object)oldValue);
 	}
@@ -136,7 +136,7 @@ public sealed class MonitoredStream : Stream {
 		DebugMessageHandler oldValue;
 		do {
 			oldValue = scb;
-			DebugMessageHandler newValue = (DebugMessageHandler)(object)Delegate.Remove(oldValue, callback);
+			DebugMessageHandler newValue = (DebugMessageHandler)Delegate.Remove(oldValue, callback);
 			scb = System.Threading.Interlocked.CompareExchange(ref this.DebugCB, newValue, oldValue);
 		} while ((object)scb != (object)oldValue);
 	}
@@ -265,9 +265,7 @@ public sealed class MonitoredStream : Stream {
 	/// <param name="origin"><see cref="System.IO.Stream.Seek"/></param>
 	/// <returns><see cref="System.IO.Stream.Seek"/></returns>
 	public override long Seek(long offset, SeekOrigin origin) {
-		long result = BaseStream.Seek(offset, origin);
-
-		return result;
+		return BaseStream.Seek(offset, origin);
 	}
 
 	/// <summary>

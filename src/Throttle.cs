@@ -164,7 +164,7 @@ public sealed class Throttle {
 
 		// Refill is proportional to elapsed time: 125 ms at 400 bytes per quarter second adds 200
 		// bytes.
-		double finalTotal = (double)(elapsedTime.TotalMilliseconds / 250) * this._bytesPerQuarterSecond;
+		double finalTotal = (elapsedTime.TotalMilliseconds / 250) * this._bytesPerQuarterSecond;
 
 		this._availableBytes += finalTotal;
 		// Caps the balance so that idle time cannot build up more than one burst's worth.
