@@ -1,4 +1,4 @@
-// Stand-in for the program's hidden-string table. The first commit reads every literal through
+// Stand-in for the program's hidden-string table. The program reads every literal through
 // StringLookup.nk(id); those strings stay hidden, so this returns a placeholder token made from
 // the id and never a real string.
 

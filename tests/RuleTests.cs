@@ -8,7 +8,7 @@ using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using Xunit;
 
 /// <summary>
-/// The rules that the jobs rest on: inflating, the speed limit and counting bytes.
+/// The rules that sessions rest on: inflating, the speed limit and counting bytes.
 /// </summary>
 public class RuleTests {
 	private static byte[] Compressed(string text, string after) {

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using Xunit;
 
 /// <summary>
-/// The jobs, through the running window, ConnectionHandler, ProviderSession and the stand-in provider.
+/// What a newsreader does, through the running window, ConnectionHandler, ProviderSession and the stand-in provider.
 /// </summary>
 public class SessionTests {
 	private readonly ServerForm form = Tunnel.Form;
